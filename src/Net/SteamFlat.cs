@@ -22,6 +22,35 @@ internal static partial class SteamFlat
     static nint net, mm, user, utils, friends;
     static bool tried, ok;
 
+    /// <summary>
+    /// True once the networking, matchmaking, user and utils interfaces are there; read every
+    /// frame, so a true answer is kept. A missing library or entry point is logged once, and Ready
+    /// then stays false without trying again.
+    /// </summary>
+    public static bool Ready
+    {
+        get
+        {
+            if (ok || tried) return ok;
+            try
+            {
+                net = SteamAPI_SteamNetworking_v006(); mm = SteamAPI_SteamMatchmaking_v009();
+                user = SteamAPI_SteamUser_v021(); utils = SteamAPI_SteamUtils_v010(); friends = SteamAPI_SteamFriends_v017();
+                ok = net != 0 && mm != 0 && user != 0 && utils != 0;
+            }
+            catch (System.Exception e) when (e is System.DllNotFoundException || e is System.EntryPointNotFoundException)
+            {
+                tried = true;
+                Plugin.L.LogWarning("[Steam] not available: " + e.Message);
+            }
+            return ok;
+        }
+    }
+
+    public static string MyName => S(SteamAPI_ISteamFriends_GetPersonaName(friends));
+    public static string NameOf(ulong id) => S(SteamAPI_ISteamFriends_GetFriendPersonaName(friends, id));
+    public static void InviteDialog(ulong lobby) => SteamAPI_ISteamFriends_ActivateGameOverlayInviteDialog(friends, lobby);
+
     [DllImport(Dll)] static extern nint       SteamAPI_SteamNetworking_v006();
     [DllImport(Dll)] static extern nint       SteamAPI_SteamMatchmaking_v009();
     [DllImport(Dll)] static extern nint       SteamAPI_SteamUser_v021();

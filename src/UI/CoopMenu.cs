@@ -98,7 +98,7 @@ internal static class CoopMenu
             {
                 // A connected session closes the menu before any page logic runs.
                 if (Session.Connected) { Close(); return; }
-                if ((shown == Page.Hosting || shown == Page.Joining) && Session.Current == Session.Mode.None) { Show(Page.Main); }
+                if ((shown == Page.Hosting || shown == Page.Joining) && Session.Current == Session.Mode.Off) { Show(Page.Main); }
                 else if ((shown == Page.Hosting || shown == Page.Joining) && Session.Status != shownStatus) Show(shown);
                 if (shown == Page.Find)
                 {

@@ -8,6 +8,7 @@ using UnityEngine;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using PapersCoop.Coop;
 using Sprite = app.vis.Sprite;
+using Input = UnityEngine.Input;
 
 namespace PapersCoop.UI;
 
