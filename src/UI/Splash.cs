@@ -24,8 +24,8 @@ internal static class Splash
     /// </summary>
     private const float Dur = 3.2f;
     /// <summary>
-    /// Negative until the first frame. That frame loads the resources, starts the sound and starts
-    /// the clock.
+    /// When the splash started. The first frame (nothing loaded yet) loads the resources, starts the
+    /// sound and starts the clock; a skip may move it below 0.
     /// </summary>
     private static float start = -1f;
     private static app.vis.Image logo, title, sub, url;
@@ -103,7 +103,7 @@ internal static class Splash
     private static void Frame(ScreenFlash flash, Drawer drawer)
     {
         float now = Time.realtimeSinceStartup;
-        if (start < 0f)
+        if (wav == null)
         {
             Load();
             start = now;
