@@ -74,7 +74,7 @@ public static class Program
     }
 
     /// <summary>Plays one line of standard input; false on quit.</summary>
-    private static bool Play(string line)
+    public static bool Play(string line)
     {
         var a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         switch (a.Length > 0 ? a[0] : "")

@@ -56,7 +56,7 @@ public sealed class World
         int mark = Mark();
         string path = Path.Combine(Folder, "BepInEx", "paperscoop_cmd_" + Environment.ProcessId + ".txt");
         File.WriteAllLines(path, lines);
-        Assert.True(RunUntil(() => !File.Exists(path) && Log(mark).Contains("> " + lines[^1].Trim())), "commands did not run");
+        Assert.True(RunUntil(() => !File.Exists(path) && Log(mark).Contains("> " + lines[^1].Trim() + "\n")), "commands did not run");
         Program.Frame(1f / 60);
         return Log(mark);
     }

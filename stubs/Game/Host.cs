@@ -109,9 +109,12 @@ public class HostUnity : UnityEngine.MonoBehaviour
         g.cursor.draw(drawer);
     }
 
-    /// <summary>The mouse into host pointer 0 (letterboxed into game coordinates), a pressed key into key 0.</summary>
+    /// <summary>The mouse into host pointer 0 (letterboxed into game coordinates), a pressed key into
+    /// key 0; with no touch screen the other pointers are up.</summary>
     private void WriteHostState()
     {
+        for (int i = 1; i < hostState.hostPointers.length; i++)
+            if (hostState.hostPointers.__a[i]?.TryCast<app.ent.HostPointer>() is { } touch) touch.down = false;
         var hp = hostState.hostPointers.__a[0]?.TryCast<app.ent.HostPointer>();
         if (hp == null) hostState.hostPointers.__a[0] = hp = new app.ent.HostPointer(0);
         var g = game.TryCast<Game>()!;
