@@ -16,8 +16,15 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
         protected Il2CppObjectBase() { Pointer = GCHandle.ToIntPtr(GCHandle.Alloc(this, GCHandleType.Weak)); }
 
+        /// <summary>Keeps the object behind a wrapper alive, as IL2CPP's GC handle does.</summary>
+        private readonly object? wrapped;
+
         /// <summary>A wrapper of the object at ptr; zero makes a new object.</summary>
-        public Il2CppObjectBase(IntPtr ptr) { Pointer = ptr != IntPtr.Zero ? ptr : GCHandle.ToIntPtr(GCHandle.Alloc(this, GCHandleType.Weak)); }
+        public Il2CppObjectBase(IntPtr ptr)
+        {
+            Pointer = ptr != IntPtr.Zero ? ptr : GCHandle.ToIntPtr(GCHandle.Alloc(this, GCHandleType.Weak));
+            wrapped = Target;
+        }
 
         /// <summary>The object behind the pointer.</summary>
         internal object? Target => GCHandle.FromIntPtr(Pointer).Target;
