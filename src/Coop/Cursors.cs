@@ -73,13 +73,15 @@ namespace PapersCoop.Coop
         /// back into the hands in place.</summary>
         public static void Step(ref Lockstep.In a, ref Lockstep.In b, app.ent.Input input)
         {
+            // Items knocked loose slide from the next tick on: in the knock's own tick the game
+            // still holds them.
+            Slide(0);
+            Slide(1);
             Move(0, ref a);
             Move(1, ref b);
             Collide(input);
             Output(0, ref a);
             Output(1, ref b);
-            Slide(0);
-            Slide(1);
         }
 
         static void Move(int i, ref Lockstep.In hand)
