@@ -96,6 +96,7 @@ internal static class SteamLobby
     }
 
     static float nextMembers;
+    static bool launched;
 
     public static ulong FromCommandLine()
     {
@@ -116,6 +117,8 @@ internal static class SteamLobby
     public static void Tick()
     {
         if (!SteamFlat.Ready) return;
+        // a game that Steam started from an invite joins the lobby it names, once Steam is ready
+        if (!launched && (launched = true) && FromCommandLine() is var launch && launch != 0) Session.JoinSteam(launch);
 
         if (createCall != 0)
         {
