@@ -12,10 +12,15 @@ public sealed class GameProcess : IDisposable
 {
     private readonly Process process;
     private readonly StringBuilder output = new();
-    public readonly string Folder;
+    public readonly string Folder, Name;
 
     public GameProcess(string name, string config, params (string name, string text)[] saves)
+        : this(name, config, saves, System.Array.Empty<string>(), new()) { }
+
+    /// <summary>A game with extra arguments and environment, such as a Steam user's.</summary>
+    public GameProcess(string name, string config, (string name, string text)[] saves, string[] args, System.Collections.Generic.Dictionary<string, string> env)
     {
+        Name = name;
         Folder = Path.Combine(World.Folder, name);
         if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
         Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
@@ -25,7 +30,9 @@ public sealed class GameProcess : IDisposable
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
         start.ArgumentList.Add(Folder);
+        foreach (var a in args) start.ArgumentList.Add(a);
         start.Environment["LC_ALL"] = "en_US.UTF-8";
+        foreach (var e in env) start.Environment[e.Key] = e.Value;
         process = Process.Start(start)!;
         process.OutputDataReceived += (_, e) => { lock (output) output.Append(e.Data).Append('\n'); };
         process.ErrorDataReceived += (_, e) => { lock (output) output.Append(e.Data).Append('\n'); };
@@ -49,6 +56,9 @@ public sealed class GameProcess : IDisposable
         }
         throw new Xunit.Sdk.XunitException("no '" + text + "' in:\n" + Log);
     }
+
+    /// <summary>Plays lines of standard input, as the player does.</summary>
+    public void Play(params string[] lines) { foreach (var l in lines) process.StandardInput.WriteLine(l); }
 
     public void Commands(params string[] lines)
         => File.WriteAllLines(Path.Combine(Folder, "BepInEx", "paperscoop_cmd_" + process.Id + ".txt"), lines);
