@@ -16,9 +16,8 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
     }
 
     public static class Paths
@@ -57,9 +56,9 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
+        private readonly string sourceName;
 
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
         public void LogInfo(object data) => Write("Info   ", data);
         public void LogWarning(object data) => Write("Warning", data);
@@ -67,7 +66,7 @@ namespace BepInEx.Logging
 
         private void Write(string level, object data)
         {
-            lock (Console.Out) Console.Out.WriteLine("[" + level + ":" + SourceName + "] " + data);
+            lock (Console.Out) Console.Out.WriteLine("[" + level + ":" + sourceName + "] " + data);
         }
     }
 }
@@ -79,11 +78,8 @@ namespace BepInEx.Configuration
     {
         private readonly Dictionary<string, string> values = new();
 
-        public string ConfigFilePath { get; }
-
         public ConfigFile(string path)
         {
-            ConfigFilePath = path;
             if (!File.Exists(path)) return;
             string section = "";
             foreach (var raw in File.ReadAllLines(path))
@@ -103,16 +99,12 @@ namespace BepInEx.Configuration
                 try { value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
                 catch (FormatException) { }
             }
-            return new ConfigEntry<T>(defaultValue, value, description);
+            return new ConfigEntry<T> { Value = value };
         }
     }
 
     public class ConfigEntry<T>
     {
-        public T DefaultValue { get; }
-        public T Value { get; set; }
-        public string Description { get; }
-
-        public ConfigEntry(T defaultValue, T value, string description) { DefaultValue = defaultValue; Value = value; Description = description; }
+        public T Value { get; set; } = default!;
     }
 }

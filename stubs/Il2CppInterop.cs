@@ -43,8 +43,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public Il2CppArrayBase(int length) { items = new T[length]; }
 
-        public int Length => items.Length;
-
         public T this[int i] { get => items[i]; set => items[i] = value; }
 
         /// <summary>Grows the store to at least n items, as a haxe Array does on push.</summary>

@@ -32,14 +32,6 @@ namespace app
         public int a, b, c, d;
 
         public Rand(int seed) { a = seed; b = seed ^ 0x5DEECE6; c = ~seed; d = seed * 31 + 7; if ((a | b | c | d) == 0) d = 1; }
-
-        public int next()
-        {
-            int t = a ^ (a << 11);
-            a = b; b = c; c = d;
-            d = d ^ (int)((uint)d >> 19) ^ t ^ (int)((uint)t >> 8);
-            return d;
-        }
     }
 }
 
@@ -69,7 +61,7 @@ namespace app.plat
 
 namespace app.vis
 {
-    public enum Align { LEFT, CENTER, RIGHT }
+    public enum Align { LEFT, CENTER }
 
     public class PointData : Il2CppSystem.Object
     {
@@ -114,12 +106,7 @@ namespace app.vis
 
     public class ColorData : Il2CppSystem.Object
     {
-        public double r, g, b, a;
-
-        public ColorData(Il2CppSystem.Object r, Il2CppSystem.Object g, Il2CppSystem.Object b, Il2CppSystem.Object a)
-        {
-            this.r = r.Number; this.g = g.Number; this.b = b.Number; this.a = a.Number;
-        }
+        public ColorData(Il2CppSystem.Object r, Il2CppSystem.Object g, Il2CppSystem.Object b, Il2CppSystem.Object a) { }
     }
 
     public class Visual : Il2CppSystem.Object
@@ -147,15 +134,10 @@ namespace app.vis
         public Text(string text) { this.text = text; }
     }
 
+    /// <summary>A rectangle of one colour; with no renderer it holds nothing but its place.</summary>
     public class Fill : Visual
     {
-        public ColorData color;
-        public double width, height;
-
-        public Fill(ColorData color, Il2CppSystem.Object width, Il2CppSystem.Object height)
-        {
-            this.color = color; this.width = width.Number; this.height = height.Number;
-        }
+        public Fill(ColorData color, Il2CppSystem.Object width, Il2CppSystem.Object height) { }
     }
 
     public class Sprite : Visual
@@ -164,8 +146,6 @@ namespace app.vis
         public double scaleX = 1, scaleY = 1;
         /// <summary>The drawn size: the part's size times the scale, as of the last refresh.</summary>
         public double width, height;
-        /// <summary>Tiles built for the current part; 0 until buildTiles runs.</summary>
-        public int tiles;
 
         public Sprite(PartData part) { imagePart = part; }
 
@@ -173,10 +153,11 @@ namespace app.vis
         public PartData imagePart
         {
             get => part;
-            set { part = value; width = value.rect.width * scaleX; height = value.rect.height * scaleY; tiles = 0; }
+            set { part = value; width = value.rect.width * scaleX; height = value.rect.height * scaleY; }
         }
 
-        public void buildTiles() { tiles = 1; }
+        /// <summary>With no renderer there are no tiles to build.</summary>
+        public void buildTiles() { }
     }
 }
 

@@ -28,12 +28,11 @@ public class GameParams : Il2CppSystem.Object
     public string commandLine;
     /// <summary>A boxed Int32, or null for a random game.</summary>
     public Il2CppSystem.Object seed;
-    public bool demo, allowPhoneTabletPlatformChange;
+    public bool allowPhoneTabletPlatformChange;
 
     public GameParams(app.plat.Platform platform, string commandLine, Il2CppSystem.Object seed, Il2CppSystem.Object demo, Il2CppSystem.Object allowPhoneTabletPlatformChange)
     {
         this.platform = platform; this.commandLine = commandLine; this.seed = seed;
-        this.demo = demo?.Unbox<bool>() ?? false;
         this.allowPhoneTabletPlatformChange = allowPhoneTabletPlatformChange?.Unbox<bool>() ?? false;
     }
 }

@@ -85,11 +85,10 @@ namespace play.ui
     {
         public string id;
         public app.vis.Text text;
-        public app.vis.Align align;
         public app.vis.PointData pos = new(0, 0);
         public bool enabled = true, active = true;
 
-        public Button(string id, string text, app.vis.Align align) { this.id = id; this.text = new app.vis.Text(text); this.align = align; }
+        public Button(string id, string text, app.vis.Align align) { this.id = id; this.text = new app.vis.Text(text); }
 
         public void set_enabled(bool value) { enabled = value; }
     }
