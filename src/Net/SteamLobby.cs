@@ -118,7 +118,7 @@ internal static class SteamLobby
     {
         if (!SteamFlat.Ready) return;
         // a game that Steam started from an invite joins the lobby it names, once Steam is ready
-        if (!launched && (launched = true) && FromCommandLine() is var launch && launch != 0) Session.JoinSteam(launch);
+        if (!launched) { launched = true; var launch = FromCommandLine(); if (launch != 0) Session.JoinSteam(launch); }
 
         if (createCall != 0)
         {
