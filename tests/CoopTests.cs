@@ -25,13 +25,17 @@ public class CoopTests
 
         // hashes are compared every 60 frames; after several the two games still agree
         guest.Commands("wander 3", "wait 4", "status");
-        host.Commands("wait 4", "status");
+        string shot = Path.Combine(host.Folder, "at.png");
+        host.Commands("wait 4", "status", "frame", "shotat +60 " + shot);
         foreach (var game in new[] { host, guest })
         {
             var status = Regex.Match(game.WaitFor("[status]"), @"frame (\d+) stalls \d+ desyncs (\d+) hash=\w+ screen=\w+ day=(\d+)");
             Assert.True(int.Parse(status.Groups[1].Value) > 180, status.Value);
             Assert.Equal(("0", "7"), (status.Groups[2].Value, status.Groups[3].Value));
         }
+        int frame = int.Parse(Regex.Match(host.WaitFor("[frame]"), @"\[frame\] (\d+)").Groups[1].Value);
+        Assert.Contains("[Lockstep] shot at frame " + (frame + 60), host.WaitFor("[Lockstep] shot at"));
+        Assert.True(File.Exists(shot));
         Assert.Equal("2", File.ReadAllText(Path.Combine(guest.Folder, "saves", "save.sav")));
 
         guest.Commands("stop", "wait 0.5", "status");

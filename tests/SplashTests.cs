@@ -53,13 +53,13 @@ public class SplashTests
         Assert.Single(On(first, top + 2));                               // the fade-in cover
         Assert.Equal(File.ReadAllBytes("../../../../src/UI/splash/splash.wav"), File.ReadAllBytes(wav));
 
-        Thread.Sleep(700);
+        Thread.Sleep(600);
         var wipe = Draw(flash);
         Assert.NotSame(firstCell, logo.imagePart);                       // the logo moved on a frame
         Assert.Empty(On(wipe, top + 2));
         var title = On(wipe, top + 1).OfType<app.vis.Sprite>().Single(s => s != logo);
         Assert.InRange(title.imagePart.rect.width, 1, 599);              // the title is wiping in
-        Thread.Sleep(400);
+        Thread.Sleep(500);
         Draw(flash);
         Assert.Equal(600, title.imagePart.rect.width);
 
