@@ -39,12 +39,13 @@ public class SteamTests
     {
         using var anna = User(Dir, "Anna", 76561190000000011);
         using var boris = User(Dir, "Boris", 76561190000000012);
+        boris.WaitFor("coop  CO-OP");
+        boris.Play("click coop", "click coop:find");
+        boris.WaitFor("NO GAMES FOUND");   // the search that started with the page found none
         anna.WaitFor("coop  CO-OP");
         anna.Play("click coop", "click coop:hostp");
         OpenLobby(anna);
-        boris.WaitFor("coop  CO-OP");
-        boris.Play("click coop", "click coop:find");
-        boris.WaitFor("coop:join:0  ANNA");
+        boris.WaitFor("coop:join:0  ANNA");   // the next rescan
         boris.Play("click coop:join:0");
         Playing(anna, boris);
     }

@@ -103,7 +103,8 @@ internal static class CoopMenu
                 if (shown == Page.Find)
                 {
                     // The list is redrawn only after a search ends and only when the count
-                    // differs. A changed list with the same count keeps its old lines.
+                    // differs, or when the page was drawn while searching. A changed list with the
+                    // same count keeps its old lines.
                     if (!SteamLobby.Searching && SteamLobby.Found.Count != shownLobbies) Show(Page.Find);
                     if (Time.realtimeSinceStartup >= nextRefresh) { nextRefresh = Time.realtimeSinceStartup + 5f; SteamLobby.Refresh(); }
                 }
@@ -223,7 +224,8 @@ internal static class CoopMenu
                 Add("coop:cancel", T("ОТМЕНА", "CANCEL"));
                 break;
             case Page.Find:
-                shownLobbies = SteamLobby.Found.Count;
+                // -1 while searching, so the finished search redraws the page even with no games
+                shownLobbies = SteamLobby.Searching ? -1 : SteamLobby.Found.Count;
                 if (SteamLobby.Found.Count == 0) Label(SteamLobby.Searching ? T("ПОИСК…", "SEARCHING…") : T("ИГР НЕ НАЙДЕНО", "NO GAMES FOUND"));
                 for (int i = 0; i < SteamLobby.Found.Count && i < 5; i++)   // 5 lines + back fit the window
                 {

@@ -35,12 +35,16 @@ internal static class Splash
     private static readonly Fill[] covers = new Fill[4];
     private static byte[] wav;
     /// <summary>
+    /// Keeps wav in place for the whole run, since the async sound reads it after PlaySound returns.
+    /// </summary>
+    private static GCHandle wavPin;
+    /// <summary>
     /// Set once any frame throws. The splash then stays off for the rest of the run.
     /// </summary>
     private static bool failed;
 
     [DllImport("winmm.dll", CharSet = CharSet.Unicode)]
-    private static extern bool PlaySound(byte[] data, IntPtr module, uint flags);
+    private static extern bool PlaySound(IntPtr data, IntPtr module, uint flags);
     /// <summary>
     /// Play from the byte array in memory, return at once, and play no default sound if this one
     /// cannot be played.
@@ -107,8 +111,9 @@ internal static class Splash
         {
             Load();
             start = now;
+            wavPin = GCHandle.Alloc(wav, GCHandleType.Pinned);
             // A failing sound call is only logged, and the splash goes on silently.
-            try { PlaySound(wav, IntPtr.Zero, SND_ASYNC | SND_MEMORY | SND_NODEFAULT); }
+            try { PlaySound(wavPin.AddrOfPinnedObject(), IntPtr.Zero, SND_ASYNC | SND_MEMORY | SND_NODEFAULT); }
             catch (Exception ex) { Plugin.L.LogWarning("[Splash] sound: " + ex.Message); }
         }
         float t = now - start;
