@@ -75,19 +75,22 @@ namespace UnityEngine
             Chunk(f, "IEND", System.Array.Empty<byte>());
         }
 
+        /// <summary>Length, type, data, then the CRC of type and data.</summary>
         private static void Chunk(Stream s, string type, byte[] data)
         {
-            var head = new byte[8];
-            BigEndian(head, 0, data.Length);
-            for (int i = 0; i < 4; i++) head[4 + i] = (byte)type[i];
-            var crc = new byte[4];
-            BigEndian(crc, 0, (int)Crc(head.AsSpan(4), Crc(data, 0)));
-            s.Write(head); s.Write(data); s.Write(crc);
+            var body = new byte[4 + data.Length];
+            for (int i = 0; i < 4; i++) body[i] = (byte)type[i];
+            data.CopyTo(body, 4);
+            var word = new byte[4];
+            BigEndian(word, 0, data.Length);
+            s.Write(word); s.Write(body);
+            BigEndian(word, 0, (int)Crc(body));
+            s.Write(word);
         }
 
-        private static uint Crc(ReadOnlySpan<byte> data, uint first)
+        private static uint Crc(byte[] data)
         {
-            uint c = first == 0 ? 0xFFFFFFFF : ~first;
+            uint c = 0xFFFFFFFF;
             foreach (var b in data)
             {
                 c ^= b;
