@@ -14,7 +14,7 @@ namespace Il2CppInterop.Runtime.InteropTypes
         /// <summary>What a boxed value type holds (Il2CppSystem.Int32 and the like).</summary>
         internal object? boxed;
 
-        protected Il2CppObjectBase() { Pointer = GCHandle.ToIntPtr(GCHandle.Alloc(this, GCHandleType.Weak)); }
+        protected Il2CppObjectBase() : this(IntPtr.Zero) { }
 
         /// <summary>Keeps the object behind a wrapper alive, as IL2CPP's GC handle does.</summary>
         private readonly object? wrapped;
