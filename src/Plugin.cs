@@ -50,9 +50,8 @@ public class Plugin : BasePlugin
         Dev.Register("host", a => Session.HostUdp(a.Length > 1 ? int.Parse(a[1]) : CfgUdpPort.Value));
         // The loopback default lets two instances on one machine connect.
         Dev.Register("join", a => Session.JoinUdp(a.Length > 1 ? a[1] : "127.0.0.1", a.Length > 2 ? int.Parse(a[2]) : CfgUdpPort.Value));
-        // Kind 1 is the same lobby the "host for friends" menu button creates. The menu uses 2 for
-        // a public game.
-        Dev.Register("hoststeam", a => Session.HostSteam(1));
+        // The same lobby the "host for friends" menu button creates.
+        Dev.Register("hoststeam", a => Session.HostSteam(SteamFlat.LobbyFriendsOnly));
         Dev.Register("joinsteam", a => Session.JoinSteam(ulong.Parse(a[1])));
         Dev.Register("lobbies", _ => SteamLobby.Refresh());
         // The format is "lag <ms> [jitter ms] [loss %]". Missing values reset to 0, so "lag 0"

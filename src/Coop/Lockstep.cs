@@ -85,8 +85,8 @@ namespace PapersCoop.Coop
                 shotAt[int.Parse(a[1]) + (a[1].StartsWith("+") ? Frame : 0)] = a[2];
             });
             Dev.Register("frame", a => Plugin.L.LogInfo("[frame] " + Frame));
-            Session.On(6, OnInput);
-            Session.On(7, OnHash);
+            Session.On(Proto.MsgInput, OnInput);
+            Session.On(Proto.MsgHash, OnHash);
         }
 
         public static void Start()
@@ -247,7 +247,7 @@ namespace PapersCoop.Coop
             int n = 0;
             // Only a contiguous run is sent. n is at most 40, so it fits in U8.
             for(int f = need; f <= to && mine.ContainsKey(f); f++) n++;
-            var w = Session.Begin(6);
+            var w = Session.Begin(Proto.MsgInput);
             w.I32(Frame);
             // My frame minus theirs, clamped.
             w.U16((ushort)(theirFrame < 0 ? 0 : Math.Max(-30000, Math.Min(30000, Frame - theirFrame))));
@@ -306,7 +306,7 @@ namespace PapersCoop.Coop
         {
             uint h = StateHash();
             myHashes[frame] = h;
-            var w = Session.Begin(7);
+            var w = Session.Begin(Proto.MsgHash);
             w.I32(frame);
             w.U32(h);
             Session.Send(w, false);

@@ -39,15 +39,15 @@ internal static class Session
 
     public static void Init()
     {
-        On(1, OnHello);
-        On(2, OnWelcome);
-        On(3, (r, _) => { var why = r.Str(); Plugin.L.LogWarning("[Net] rejected: " + why); Stop(why); });
-        On(4, (r, _) => Stop(T("напарник вышел", "the partner left")));
+        On(Proto.MsgHello, OnHello);
+        On(Proto.MsgWelcome, OnWelcome);
+        On(Proto.MsgReject, (r, _) => { var why = r.Str(); Plugin.L.LogWarning("[Net] rejected: " + why); Stop(why); });
+        On(Proto.MsgBye, (r, _) => Stop(T("напарник вышел", "the partner left")));
         // Echoes the sender's own timestamp, so the round trip is measured on the sender's clock.
-        On(8, (r, _) => { var w = Begin(9); w.F32(r.F32()); Send(w, false); });
+        On(Proto.MsgPing, (r, _) => { var w = Begin(Proto.MsgPong); w.F32(r.F32()); Send(w, false); });
         // Keeps 20% of each new sample, starting from 0.05 s. E.g. 0.05 and a 0.15 s sample give
         // 0.07.
-        On(9, (r, _) => Rtt = Mathf.Lerp(Rtt <= 0 ? 0.05f : Rtt,
+        On(Proto.MsgPong, (r, _) => Rtt = Mathf.Lerp(Rtt <= 0 ? 0.05f : Rtt,
             Time.realtimeSinceStartup - r.F32(), 0.2f));
     }
 
@@ -85,7 +85,7 @@ internal static class Session
     public static void SetStatus(string s) { Status = s; }
 
     // Steam hosting: opens a lobby of the given type
-    public static bool HostSteam(int lobbyType = 1)
+    public static bool HostSteam(int lobbyType = SteamFlat.LobbyFriendsOnly)
     {
         Stop(null);
         if (!SteamLobby.Ready) { Status = "Steam недоступен"; return false; }
@@ -124,7 +124,7 @@ internal static class Session
             return false;
         }
         Current = Mode.Client;
-        peer = 1; // one session at a time, the marker just has to be non-zero
+        peer = UdpTransport.HostPeerId; // the transport's id for the host it was opened to
         nextHello = 0f;
         lastHeard = Time.realtimeSinceStartup;
         Status = T("подключаемся к ", "joining ") + address + ":" + port + "…";
@@ -136,7 +136,7 @@ internal static class Session
     {
         // Only a stop by the user tells the partner; timeouts and rejects just close.
         if (transport != null && Connected && reason == "user")
-            Send(Begin(4), false);
+            Send(Begin(Proto.MsgBye), false);
         // Read before Connected is cleared, so OnDisconnected fires only when a live session ends.
         bool was = Connected;
         if (transport is SteamTransport)
@@ -190,10 +190,10 @@ internal static class Session
         if (IsClient && !Connected && peer != 0 && now >= nextHello)
         {
             nextHello = now + 0.5f;
-            var w = Begin(1);
-            // Protocol number; OnHello rejects anything other than 2.
-            w.I32(2);
-            w.Str("0.1.2");
+            var w = Begin(Proto.MsgHello);
+            // Protocol number; OnHello rejects anything other than its own.
+            w.I32(Proto.Version);
+            w.Str(Plugin.Version);
             w.Str(LocalName());
             Send(w, false);
             if (now - lastHeard > 15f)
@@ -204,7 +204,7 @@ internal static class Session
             if (now >= nextPing)
             {
                 nextPing = now + 1f;
-                var w = Begin(8);
+                var w = Begin(Proto.MsgPing);
                 w.F32(now);
                 Send(w, false);
             }
@@ -224,7 +224,7 @@ internal static class Session
         if (IsHost && peer != 0 && from != peer)
             return; // a session already runs with somebody else
         byte msg = buf[off];
-        if (IsHost && peer == 0 && msg != 1)
+        if (IsHost && peer == 0 && msg != Proto.MsgHello)
             return; // somebody who never joined properly
         if (IsHost && peer == 0)
             peer = from;
@@ -247,10 +247,10 @@ internal static class Session
         int proto = r.I32();
         string version = r.Str();
         string who = r.Str();
-        if (proto != 2)
+        if (proto != Proto.Version)
         {
-            var w = Begin(3);
-            w.Str("different mod version (host 0.1.2, yours " + version + ") / разные версии мода");
+            var w = Begin(Proto.MsgReject);
+            w.Str("different mod version (host " + Plugin.Version + ", yours " + version + ") / разные версии мода");
             Send(w, true);
             // The reject is sent before peer is cleared, since Send drops everything while peer is
             // 0. Clearing it lets the next hello pick a new peer.

@@ -126,11 +126,11 @@ internal static class CoopMenu
             case "coop:hostf":
                 // On failure the main page is rebuilt. A failed UDP host or join below leaves the
                 // page unchanged.
-                if (Session.HostSteam(1)) Show(Page.Hosting);
+                if (Session.HostSteam(SteamFlat.LobbyFriendsOnly)) Show(Page.Hosting);
                 else Show(Page.Main);
                 break;
             case "coop:hostp":
-                if (Session.HostSteam(2)) Show(Page.Hosting);
+                if (Session.HostSteam(SteamFlat.LobbyPublic)) Show(Page.Hosting);
                 else Show(Page.Main);
                 break;
             case "coop:hostudp":
