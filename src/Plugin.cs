@@ -96,7 +96,7 @@ internal static class Pointers
         // Any argument except "off", or none at all, turns logging on.
         Dev.Register("plog", a => LogPointers = a.Length < 2 || a[1] != "off");
         // test input of pointer 0 for the lockstep tick: a forced slot, else the wander walk
-        Lockstep.TestInput = () => forced.TryGetValue(0, out var f) ? (Lockstep.In?)new Lockstep.In { x = (float)f.x, y = (float)f.y, down = f.down } : Dev.Wander();
+        Lockstep.TestInput = () => forced.TryGetValue(0, out var f) ? new Lockstep.In { x = (float)f.x, y = (float)f.y, down = f.down } : Dev.Wander();
     }
 
     /// <summary>Runs before the game's input update: while lockstep is active it

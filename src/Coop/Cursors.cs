@@ -241,7 +241,7 @@ namespace PapersCoop.Coop
         {
             var pointers = input?.pointers;
             if (pointers == null || i >= pointers.length) return null;
-            var p = ((Il2CppArrayBase<Il2CppSystem.Object>)pointers.__a)[i]?.TryCast<app.ent.Pointer>();
+            var p = pointers.__a[i]?.TryCast<app.ent.Pointer>();
             if (p == null || !p.down) return null;
             for (var e = p.capturingEnt; e != null; e = e.parent)
             {

@@ -376,7 +376,7 @@ namespace PapersCoop.Coop
             }
             var clock = Host()?.input?.clock;
             if(clock != null) h = Mix(h, clock.time);
-            for(int i = 0; i < 2; i++) { h = Mix(h, (double)Cursors.bodies[i].x); h = Mix(h, (double)Cursors.bodies[i].y); }
+            for(int i = 0; i < 2; i++) { h = Mix(h, Cursors.bodies[i].x); h = Mix(h, Cursors.bodies[i].y); }
             return h;
         }
 

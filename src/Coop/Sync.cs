@@ -57,7 +57,7 @@ namespace PapersCoop.Coop
             {
                 chars += kv.Value.Length;
             }
-            Plugin.L.LogInfo((object)("[Sync] sent seed " + Seed + " and " + files.Count + " save files (" + chars + " chars)"));
+            Plugin.L.LogInfo("[Sync] sent seed " + Seed + " and " + files.Count + " save files (" + chars + " chars)");
         }
 
         public static void OnWelcome(PacketReader r)
@@ -72,7 +72,7 @@ namespace PapersCoop.Coop
                 files[name] = r.Str();
             }
             GuestDisk.Use(files);
-            Plugin.L.LogInfo((object)("[Sync] got seed " + Seed + " and " + count + " save files"));
+            Plugin.L.LogInfo("[Sync] got seed " + Seed + " and " + count + " save files");
             Rebuild(Seed);
             Lockstep.Start();
             Session.Send(Session.Begin(Proto.MsgReady), true);
@@ -101,7 +101,7 @@ namespace PapersCoop.Coop
             HostUnity.UnityPlatformDisk disk = Host()?.platformDisk;
             if (disk == null)
             {
-                Plugin.L.LogWarning((object)"[Sync] no disk");
+                Plugin.L.LogWarning("[Sync] no disk");
                 return files;
             }
             // Asking for a dummy name's path shows the folder and the suffix the disk adds. If it
@@ -125,7 +125,7 @@ namespace PapersCoop.Coop
                 }
                 catch (Exception ex)
                 {
-                    Plugin.L.LogWarning((object)("[Sync] " + path + ": " + ex.Message));
+                    Plugin.L.LogWarning("[Sync] " + path + ": " + ex.Message);
                 }
             }
             return files;
@@ -151,13 +151,13 @@ namespace PapersCoop.Coop
                 }
                 foreach (int id in ids)
                 {
-                    ((app.plat.PlatformAudio)audio).stop(id);
+                    audio.stop(id);
                 }
-                Plugin.L.LogInfo((object)("[Sync] stopped " + ids.Count + " sounds of the old game"));
+                Plugin.L.LogInfo("[Sync] stopped " + ids.Count + " sounds of the old game");
             }
             catch (Exception ex)
             {
-                Plugin.L.LogWarning((object)("[Sync] stopping sounds: " + ex.Message));
+                Plugin.L.LogWarning("[Sync] stopping sounds: " + ex.Message);
             }
         }
 
@@ -166,7 +166,7 @@ namespace PapersCoop.Coop
             HostUnity hu = Host();
             if (hu == null)
             {
-                Plugin.L.LogError((object)"[Sync] no HostUnity");
+                Plugin.L.LogError("[Sync] no HostUnity");
                 return;
             }
             GameParams old = hu.gameParams;
@@ -195,7 +195,7 @@ namespace PapersCoop.Coop
             Game game = new Game(gp);
             hu.game = new IGame(game.Pointer);
             hu.input = new app.ent.Input(limit);
-            Plugin.L.LogInfo((object)("[Sync] game rebuilt, seed " + (seed.HasValue ? seed.Value.ToString() : "random")));
+            Plugin.L.LogInfo("[Sync] game rebuilt, seed " + (seed.HasValue ? seed.Value.ToString() : "random"));
         }
     }
 }

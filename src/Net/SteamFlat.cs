@@ -184,7 +184,7 @@ internal static partial class SteamFlat
             var gidA = System.BitConverter.ToUInt64(info, 0);
             var lobby = System.BitConverter.ToUInt64(info, 16);
             // Example: a game id of 0x0100000000012345 masks to app 0x12345.
-            if (((uint)(gidA & 0xFFFFFF)) != app) continue;   // appId in the low 24 bits
+            if ((gidA & 0xFFFFFF) != app) continue;   // appId in the low 24 bits
             // Playing this game but not in a lobby.
             if (lobby == 0) continue;
             r.Add((id, lobby));

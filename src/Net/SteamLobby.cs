@@ -129,7 +129,7 @@ internal static class SteamLobby
                 // Result code at offset 0 and lobby id at offset 8. An empty (failed) result gives
                 // 0 and takes the failure branch.
                 var res = r.Length >= 16 ? System.BitConverter.ToInt32(r, 0) : 0;
-                var lobby = (ulong)(r.Length >= 16 ? System.BitConverter.ToUInt64(r, 8) : 0);
+                var lobby = r.Length >= 16 ? System.BitConverter.ToUInt64(r, 8) : 0;
                 if (res == 1 && lobby != 0)                 // EResult k_EResultOK
                 {
                     Lobby = lobby;
@@ -149,8 +149,8 @@ internal static class SteamLobby
             {
                 joinCall = 0;
                 // Lobby id at offset 0 and the enter response at offset 16.
-                var lobby = (ulong)(r.Length >= 24 ? System.BitConverter.ToUInt64(r, 0) : 0);
-                var response = (uint)(r.Length >= 24 ? System.BitConverter.ToUInt32(r, 16) : 0);
+                var lobby = r.Length >= 24 ? System.BitConverter.ToUInt64(r, 0) : 0;
+                var response = r.Length >= 24 ? System.BitConverter.ToUInt32(r, 16) : 0;
                 if (lobby != 0 && response == 1)            // EChatRoomEnterResponse k_EChatRoomEnterResponseSuccess
                 {
                     Lobby = lobby;

@@ -33,7 +33,7 @@ namespace PapersCoop.Net
                 uint size;
                 if (!SteamFlat.Available(cid, out size)) break;
                 if (budget-- <= 0) break;
-                if ((long)size > recv.Length) recv = new byte[Math.Max((int)size, recv.Length * 2)];
+                if (size > recv.Length) recv = new byte[Math.Max((int)size, recv.Length * 2)];
 
                 uint outSize;
                 ulong peer;

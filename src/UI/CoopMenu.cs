@@ -174,7 +174,7 @@ internal static class CoopMenu
         if (title?.menu == null) return;
         // This restores the stock buttons that Show only deactivated.
         title.menu.setAllButtonsActive(true);
-        if (title.titleSprite != null) ((app.vis.Visual)title.titleSprite).visible = true;
+        if (title.titleSprite != null) title.titleSprite.visible = true;
         var b = title.menu.getButton("coop");
         if (b?.text != null) b.text.text = EntryLabel();
     }
@@ -196,7 +196,7 @@ internal static class CoopMenu
         shown = p;
         // the stock buttons and the title sprite are only hidden, not removed
         title.menu.setAllButtonsActive(false);
-        if (title.titleSprite != null) ((app.vis.Visual)title.titleSprite).visible = false;
+        if (title.titleSprite != null) title.titleSprite.visible = false;
         page = new play.screen.Menu(title.container, PapersCoop.Coop.Lockstep.GameHeight * 0.5);
         page.whenClick = title.menu.whenClick;                // keeps the game's click handling
         switch (p)

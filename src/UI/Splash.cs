@@ -63,15 +63,15 @@ internal static class Splash
         int cw = logo.width / 5, ch = logo.height / 5;
         logoFrames = new PartData[25];
         for (int i = 0; i < 25; i++)
-            logoFrames[i] = new PartData(logo, new app.vis.Rect((Il2CppSystem.Object)(i % 5 * cw), (Il2CppSystem.Object)(i / 5 * ch),
-                (Il2CppSystem.Object)cw, (Il2CppSystem.Object)ch));
+            logoFrames[i] = new PartData(logo, new app.vis.Rect(i % 5 * cw, i / 5 * ch,
+                cw, ch));
         logoSprite = new Sprite(logoFrames[0]);
-        titleSprite = new Sprite(new PartData(title, new app.vis.Rect((Il2CppSystem.Object)0, (Il2CppSystem.Object)0,
-            (Il2CppSystem.Object)title.width, (Il2CppSystem.Object)title.height)));
-        subSprite = new Sprite(new PartData(sub, new app.vis.Rect((Il2CppSystem.Object)0, (Il2CppSystem.Object)0,
-            (Il2CppSystem.Object)sub.width, (Il2CppSystem.Object)sub.height)));
-        urlSprite = new Sprite(new PartData(url, new app.vis.Rect((Il2CppSystem.Object)0, (Il2CppSystem.Object)0,
-            (Il2CppSystem.Object)url.width, (Il2CppSystem.Object)url.height)));
+        titleSprite = new Sprite(new PartData(title, new app.vis.Rect(0, 0,
+            title.width, title.height)));
+        subSprite = new Sprite(new PartData(sub, new app.vis.Rect(0, 0,
+            sub.width, sub.height)));
+        urlSprite = new Sprite(new PartData(url, new app.vis.Rect(0, 0,
+            url.width, url.height)));
         wav = Res("splash.splash.wav");
     }
 
@@ -163,8 +163,8 @@ internal static class Splash
         {
             float ts = Math.Min(1f, show / 10f);
             // wipe-reveal: only the visible portion of the picture
-            titleSprite.imagePart = new PartData(title, new app.vis.Rect((Il2CppSystem.Object)0, (Il2CppSystem.Object)0,
-                (Il2CppSystem.Object)Math.Max(1, (int)(title.width * ts)), (Il2CppSystem.Object)title.height));
+            titleSprite.imagePart = new PartData(title, new app.vis.Rect(0, 0,
+                Math.Max(1, (int)(title.width * ts)), title.height));
             Scaled(drawer, titleSprite, layer + 1, W * 0.5f - title.width * sc * 0.5f, oy + 640f * sc, sc);
         }
         if (t > 1.2f)
