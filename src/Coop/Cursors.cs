@@ -156,9 +156,9 @@ namespace PapersCoop.Coop
             float nx, ny;
             if (d < 0.001f)
             {
-                float current = Mathf.Sqrt(drr);
-                if (current < 0.001f) { nx = 1f; ny = 0f; }
-                else { nx = -drx / current; ny = -dry / current; }
+                float moved = Mathf.Sqrt(drr);
+                if (moved < 0.001f) { nx = 1f; ny = 0f; }
+                else { nx = -drx / moved; ny = -dry / moved; }
                 d = 0.001f;
             }
             else { nx = cx / d; ny = cy / d; }

@@ -145,7 +145,7 @@ namespace PapersCoop.Coop
             reportSlack = slackMin; slackMin = 99;
             // Rtt is in seconds because it is divided by Step. For example, Rtt 0.08 gives
             // ceil(0.04 * 60) + 1 = 4 frames.
-            int short_ = Math.Max(MinDelay, (int)Math.Ceiling(Session.Rtt * 0.5f / Step) + 1);
+            int rttFloor = Math.Max(MinDelay, (int)Math.Ceiling(Session.Rtt * 0.5f / Step) + 1);
             // Stalls are consumed before the warm-up return, so stalls from warm-up are never
             // acted on later.
             int prevStalls = theirStalls - theirStallsSeen;
@@ -155,7 +155,7 @@ namespace PapersCoop.Coop
             if(prevStalls > 0)       { Delay = Math.Min(MaxDelay, Delay + 1); calm = 0; }
             else if(theirSlack >= 4) { if(++calm >= 2) { Delay--; calm = 0; } }
             // This floor is applied last, so it also overrides the decrease above.
-            if(Delay < short_) Delay = short_;
+            if(Delay < rttFloor) Delay = rttFloor;
         }
 
         // ---- Apply inputs for this frame ----
@@ -171,8 +171,8 @@ namespace PapersCoop.Coop
             In l = TestInput?.Invoke() ?? Sample(ptrs, keys);
             LocalHand = l;
             // How far past our current frame the partner's input already reaches.
-            int sl = theirNewest - Frame;
-            if(sl < slackMin) slackMin = sl;
+            int slack = theirNewest - Frame;
+            if(slack < slackMin) slackMin = slack;
             int add = Frame + Delay;
             // Every frame up to Frame + Delay gets this input, so the gap left by a raised Delay
             // is filled. When Delay drops, add <= lastScheduled and frames already sent are never

@@ -64,7 +64,7 @@ namespace PapersCoop.Coop
         static Image MakeImage(string[] rows, Px fill, Px edge)
         {
             int w = rows[0].Length, h = rows.Length;
-            var rgba = new byte[w * h * 4];
+            var bgra = new byte[w * h * 4];
             for(int y = 0; y < h; y++)
                 for(int x = 0; x < w; x++)
                 {
@@ -72,9 +72,9 @@ namespace PapersCoop.Coop
                     var p = ch == '.' ? fill : ch == '#' ? edge : new Px(0, 0, 0, 0);
                     int i = (y * w + x) * 4;
                     // Bytes are stored in BGRA order.
-                    rgba[i] = p.b; rgba[i + 1] = p.g; rgba[i + 2] = p.r; rgba[i + 3] = p.a; // BGRA32
+                    bgra[i] = p.b; bgra[i + 1] = p.g; bgra[i + 2] = p.r; bgra[i + 3] = p.a; // BGRA32
                 }
-            return new Image(w, h, Alloc.EXISTING(Bytes.ofData(rgba)));
+            return new Image(w, h, Alloc.EXISTING(Bytes.ofData(bgra)));
         }
 
         static Sprite MakeSprite(Image img)
@@ -89,9 +89,9 @@ namespace PapersCoop.Coop
             arrows = new[] { MakeSprite(MakeImage(Arrow, PlayerColors[0], Outline)),
                              MakeSprite(MakeImage(Arrow, PlayerColors[1], Outline)) };
             // Each player uses three star sprites, at index i * 3 + j.
-            var measTiles = MakeImage(Star, StarColor, StarColor); // one image shared by six sprites
+            var starImage = MakeImage(Star, StarColor, StarColor); // one image shared by six sprites
             stars = new Sprite[6];
-            for(int i = 0; i < stars.Length; i++) stars[i] = MakeSprite(measTiles);
+            for(int i = 0; i < stars.Length; i++) stars[i] = MakeSprite(starImage);
         }
 
         static void Draw(app.ent.Drawer drawer, int layer, int i)

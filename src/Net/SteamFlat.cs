@@ -181,10 +181,10 @@ internal static partial class SteamFlat
             var id = SteamAPI_ISteamFriends_GetFriendByIndex(friends, i, flagAll);
             // Friends not in any game are skipped.
             if (!SteamAPI_ISteamFriends_GetFriendGamePlayed(friends, id, info)) continue;
-            var gidA = System.BitConverter.ToUInt64(info, 0);
+            var gameId = System.BitConverter.ToUInt64(info, 0);
             var lobby = System.BitConverter.ToUInt64(info, 16);
             // Example: a game id of 0x0100000000012345 masks to app 0x12345.
-            if ((gidA & 0xFFFFFF) != app) continue;   // appId in the low 24 bits
+            if ((gameId & 0xFFFFFF) != app) continue;   // appId in the low 24 bits
             // Playing this game but not in a lobby.
             if (lobby == 0) continue;
             r.Add((id, lobby));

@@ -25,24 +25,24 @@ namespace PapersCoop.Net
             for (int ch = 0; ch <= 1; ch++) Drain(ch, onReceive);
         }
 
-        void Drain(int cid, PacketHandler onReceive)
+        void Drain(int channel, PacketHandler onReceive)
         {
             int budget = 4096;
             while (true)
             {
                 uint size;
-                if (!SteamFlat.Available(cid, out size)) break;
+                if (!SteamFlat.Available(channel, out size)) break;
                 if (budget-- <= 0) break;
                 if (size > recv.Length) recv = new byte[Math.Max((int)size, recv.Length * 2)];
 
                 uint outSize;
                 ulong peer;
-                if (!SteamFlat.Read(cid, recv, out outSize, out peer)) break;
+                if (!SteamFlat.Read(channel, recv, out outSize, out peer)) break;
                 if (outSize == 0) continue;
                 if (!Allowed(peer)) continue;
 
                 if (open.Add(peer)) SteamFlat.Accept(peer);
-                try { onReceive(peer, recv, 0, (int)outSize, cid == 0); }
+                try { onReceive(peer, recv, 0, (int)outSize, channel == 0); }
                 catch (Exception ex) { Plugin.L.LogError("[Steam] packet handling failed: " + ex); }
             }
         }

@@ -48,10 +48,10 @@ internal static class CoopMenu
                 title.menu.addPushButton("coop", EntryLabel(), app.vis.Align.CENTER);
                 title.menu.applyCenterY();
                 // the credit line under the menu
-                var faq = new play.screen.Menu(title.container, 12) { whenClick = title.menu.whenClick };
-                var credit = faq.addPushButton("coop:credit", "PeldeRia co-op mods - pelderia.me", app.vis.Align.LEFT);
+                var creditMenu = new play.screen.Menu(title.container, 12) { whenClick = title.menu.whenClick };
+                var credit = creditMenu.addPushButton("coop:credit", "PeldeRia co-op mods - pelderia.me", app.vis.Align.LEFT);
                 credit.set_enabled(false);   // a display line, not a click target
-                faq.applyCenterY();
+                creditMenu.applyCenterY();
                 // This runs after applyCenterY, which sets the position, so the left offset is not
                 // overwritten.
                 if (credit.pos != null) credit.pos.x = 8;   // our own menus are centred, the site sits left

@@ -247,7 +247,7 @@ internal static class Png
 
     public static Pixels Decode(byte[] d)
     {
-        int p = 8, w = 0, h = 0, depth = 0;
+        int p = 8, w = 0, h = 0, colourType = 0;
         var z = new System.IO.MemoryStream();
         while (p + 8 <= d.Length)
         {
@@ -264,7 +264,7 @@ internal static class Png
                     // Bit depth (byte 8) must be 8 and interlace (byte 12) must be 0.
                     if (d[dp + 8] != 8 || d[dp + 12] != 0) throw new Exception("unsupported png");
                     // Byte 9 is the colour type; 6 means RGBA and 2 means RGB.
-                    depth = d[dp + 9];
+                    colourType = d[dp + 9];
                     break;
                 case "IDAT":
                     // Image data may be split over several IDAT chunks. They are joined into one
@@ -278,7 +278,7 @@ internal static class Png
             }
             p += 12 + len;
         }
-        int bpp = depth == 6 ? 4 : depth == 2 ? 3 : throw new Exception("png colour type " + depth);
+        int bpp = colourType == 6 ? 4 : colourType == 2 ? 3 : throw new Exception("png colour type " + colourType);
         // DeflateStream reads raw deflate, so the 2-byte zlib header is skipped first.
         z.Position = 2; // skip the zlib header word
         byte[] raw;
