@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using PapersCoop.Coop;
-using PapersCoop.Net;
 using UnityEngine;
 
 namespace PapersCoop;

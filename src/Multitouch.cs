@@ -1,6 +1,4 @@
 using HarmonyLib;
-using Il2CppInterop.Runtime.Injection;
-using UnityEngine;
 
 namespace PapersCoop
 {

@@ -1,7 +1,5 @@
 using System.Runtime.InteropServices;
-using BepInEx.Logging;
 using HarmonyLib;
-using Il2CppInterop.Runtime.Injection;
 using Steamworks;
 
 namespace PapersCoop.Net;

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using BepInEx.Unity.IL2CPP.Utils;
 using UnityEngine;
 
 namespace PapersCoop.Net;

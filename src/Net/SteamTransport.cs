@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PapersCoop.Net;
-using Steamworks;
-using UnityEngine;
 
 namespace PapersCoop.Net
 {

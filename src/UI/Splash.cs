@@ -5,7 +5,6 @@ using app.vis;
 using HarmonyLib;
 using play.screen;
 using UnityEngine;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using PapersCoop.Coop;
 using Sprite = app.vis.Sprite;
 using Input = UnityEngine.Input;
