@@ -23,7 +23,7 @@ public class Plugin : BasePlugin
     public static ManualLogSource L = null!;
     public static ConfigEntry<bool> CfgDev = null!;
     public static ConfigEntry<int> CfgUdpPort = null!;
-    public static ConfigEntry<string> CfgLastAddress = null!;
+    public static ConfigEntry<string> CfgJoinAddress = null!;
 
     public override void Load()
     {
@@ -32,7 +32,7 @@ public class Plugin : BasePlugin
         // The config is bound before the Init calls, and Dev.Tick reads CfgDev on every tick.
         CfgDev = Config.Bind("Dev", "Commands", false, "Run test commands from BepInEx/paperscoop_cmd[_<pid>].txt");
         CfgUdpPort = Config.Bind("Network", "UdpPort", 27044, "UDP port for direct (by IP) games");
-        CfgLastAddress = Config.Bind("Network", "JoinAddress", "", "Address for \"join by IP\" in the co-op menu (the host's IP)");
+        CfgJoinAddress = Config.Bind("Network", "JoinAddress", "", "Address for \"join by IP\" in the co-op menu (the host's IP)");
 
         L.LogInfo("Papers Please Coop " + Version + " loaded");
         Dev.Init();

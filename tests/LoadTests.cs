@@ -13,7 +13,7 @@ public class LoadTests
     {
         Assert.True(Plugin.CfgDev.Value);
         Assert.Equal(27111, Plugin.CfgUdpPort.Value);
-        Assert.Equal("127.0.0.1", Plugin.CfgLastAddress.Value);
+        Assert.Equal("127.0.0.1", Plugin.CfgJoinAddress.Value);
 
         var patched = Harmony.GetAllPatchedMethods().ToList();
         var patches = typeof(Plugin).Assembly.GetTypes().Select(t => t.GetCustomAttribute<HarmonyPatch>()).Where(a => a != null).ToList();

@@ -56,9 +56,9 @@ public class MenuTests
         Assert.Contains("coop  CO-OP", back);
         Assert.DoesNotContain("coop:hostudp", back);
 
-        Plugin.CfgLastAddress.Value = "";
+        Plugin.CfgJoinAddress.Value = "";
         try { Assert.DoesNotContain("coop:joinudp", Click("coop")); }
-        finally { Plugin.CfgLastAddress.Value = "127.0.0.1"; Click("coop:back"); }
+        finally { Plugin.CfgJoinAddress.Value = "127.0.0.1"; Click("coop:back"); }
 
         int mark = World.Mark();
         Click("story");

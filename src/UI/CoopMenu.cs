@@ -137,7 +137,7 @@ internal static class CoopMenu
                 if (Session.HostUdp(Plugin.CfgUdpPort.Value)) Show(Page.Hosting);
                 break;
             case "coop:joinudp":
-                if (Session.JoinUdp(Plugin.CfgLastAddress.Value, Plugin.CfgUdpPort.Value)) Show(Page.Joining);
+                if (Session.JoinUdp(Plugin.CfgJoinAddress.Value, Plugin.CfgUdpPort.Value)) Show(Page.Joining);
                 break;
             case "coop:find":
                 // Setting nextRefresh here stops Follow from starting a second search at once.
@@ -210,8 +210,8 @@ internal static class CoopMenu
                 }
                 else Label(T("STEAM НЕДОСТУПЕН", "STEAM IS NOT AVAILABLE"));
                 Add("coop:hostudp", T("СОЗДАТЬ ПО IP", "HOST BY IP") + " (" + Plugin.CfgUdpPort.Value + ")");
-                if (!string.IsNullOrEmpty(Plugin.CfgLastAddress.Value))
-                    Add("coop:joinudp", T("ВОЙТИ ПО IP: ", "JOIN BY IP: ") + Plugin.CfgLastAddress.Value);
+                if (!string.IsNullOrEmpty(Plugin.CfgJoinAddress.Value))
+                    Add("coop:joinudp", T("ВОЙТИ ПО IP: ", "JOIN BY IP: ") + Plugin.CfgJoinAddress.Value);
                 Add("coop:back", T("НАЗАД", "BACK"));
                 break;
             case Page.Hosting:
