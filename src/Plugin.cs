@@ -11,10 +11,7 @@ using UnityEngine;
 
 namespace PapersCoop;
 
-/// <summary>
-/// The attribute repeats the Guid and Version constants below, so change both together.
-/// </summary>
-[BepInPlugin("welteren.papersplease.coop", "Papers Please Coop", "0.1.2")]
+[BepInPlugin(Guid, "Papers Please Coop", Version)]
 public class Plugin : BasePlugin
 {
     public const string Guid = "welteren.papersplease.coop";

@@ -66,10 +66,8 @@ namespace PapersCoop.Net
 
         readonly Dictionary<ulong, Peer> m_peers = new Dictionary<ulong, Peer>();
         readonly Dictionary<string, ulong> m_peerByEndpoint = new Dictionary<string, ulong>();
-        const ulong HostPeer = 1;
-        ulong m_nextPeerId = HostPeer;
-
-        public const ulong HostPeerId = HostPeer;
+        public const ulong HostPeerId = 1;
+        ulong m_nextPeerId = HostPeerId;
 
         public string Name { get { return "UDP"; } }
         public int MaxUnreliableSize { get { return 1200; } }
@@ -155,7 +153,7 @@ namespace PapersCoop.Net
                 if (n <= 0) continue;
                 // Client: accept datagrams from the host alone.
                 Peer peer;
-                if (!m_isHost && !(m_peers.TryGetValue(HostPeer, out peer)
+                if (!m_isHost && !(m_peers.TryGetValue(HostPeerId, out peer)
                     && peer.EndPoint.ToString() == from.ToString())) continue;
                 peer = GetOrAddPeer(from);
 
